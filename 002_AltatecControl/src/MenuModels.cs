@@ -32,12 +32,16 @@ public static class MenuProtocol
     /// </summary>
     public static string PipeName(string executable)
     {
-        string identity = WindowsIdentity.GetCurrent().User!.Value;
+        string identity = UserIdentity;
         string session = Process.GetCurrentProcess().SessionId.ToString();
         string path = Path.GetFullPath(executable).ToUpperInvariant();
         string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(identity + ":" + session + ":" + path)));
         return "altatec.menu.v1." + hash[..24];
     }
+
+    /// <summary>The user's SID on Windows; elsewhere, where Mono has no SID, the user name.</summary>
+    internal static string UserIdentity =>
+        RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? WindowsIdentity.GetCurrent().User!.Value : Environment.UserName;
 }
 
 public sealed class MenuClient

@@ -150,7 +150,7 @@ public sealed class ProgramLauncher
         {
             // A non-ok status becomes the result code, with the resolver's error text when
             // present.
-            if (reply.Status != "ok") return new(false, reply.Status, reply.Error ?? "Das Auswahlmenü konnte nicht geöffnet werden.");
+            if (!reply.Success) return new(false, reply.Code, reply.Message ?? "Das Auswahlmenü konnte nicht geöffnet werden.");
             return await ExecuteExternalAsync(action, reply, token);
         }
         // Without a resolver reply the menu executable runs with --menu, the id and optionally

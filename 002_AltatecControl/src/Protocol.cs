@@ -18,3 +18,13 @@ public sealed record ActionSummary(
     string Id,
     string Name,
     string? LongAction = null);
+
+public sealed record Response(
+    bool Success,
+    string Code,
+    string Message,
+    string? Image = null,
+    string? Title = null,
+    bool CaptionRendered = false,
+    bool Live = false,
+    IReadOnlyList<ActionSummary>? Actions = null);

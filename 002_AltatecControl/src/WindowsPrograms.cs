@@ -66,7 +66,7 @@ public sealed class WindowsPrograms : IProgramPlatform
                         // Sorted into login children and windowless starters for the reduction
                         // below.
                         if (isAltatec && process.ProcessName.Equals("ALTATEC_", StringComparison.OrdinalIgnoreCase)) loginChildren.Add(instance);
-                        else if (isAltatec && process.MainWindowHandle == 0) windowlessStarters.Add(instance);
+                        else if (isAltatec && process.MainWindowHandle == IntPtr.Zero) windowlessStarters.Add(instance);
                     }
                 }
                 catch (InvalidOperationException) { }
@@ -205,7 +205,7 @@ public sealed class WindowsPrograms : IProgramPlatform
                     var instance = search.Matches[0];
                     using var process = Process.GetProcessById(instance.Id);
                     process.Refresh();
-                    if (process.MainWindowHandle != 0) return await ActivateWindowAsync(instance, token);
+                    if (process.MainWindowHandle != IntPtr.Zero) return await ActivateWindowAsync(instance, token);
                 }
             }
             await Task.Delay(100, token);

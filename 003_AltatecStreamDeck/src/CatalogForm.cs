@@ -204,7 +204,7 @@ internal sealed class CatalogForm : Form
         };
     }
 
-    private static void AddButton(Control parent, string text, EventHandler handler)
+    private static void AddButton(System.Windows.Forms.Control parent, string text, EventHandler handler)
     {
         var button = new Button { Text = text, AutoSize = true, Height = 32, Padding = new Padding(7, 0, 7, 0) };
         button.Click += handler;

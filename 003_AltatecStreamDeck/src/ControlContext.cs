@@ -27,7 +27,7 @@ sealed partial class ControlContext : ApplicationContext {
     /// Hidden control used only for marshalling: InvokeRequired, Invoke and BeginInvoke work only
     /// once its handle exists on the UI thread.
     /// </summary>
-    readonly Control dispatcher = new();
+    readonly System.Windows.Forms.Control dispatcher = new();
     CatalogForm? form;
     /// <summary>
     /// Time of the last warning balloon, so failures pop up at most once per 8 seconds.
@@ -94,7 +94,7 @@ sealed partial class ControlContext : ApplicationContext {
         // 0 means "no ticket"; EndFeedback ignores it, so a stopped context or a failed marshal
         // quietly skips feedback.
         if (stopToken.IsCancellationRequested) return 0;
-        try { return dispatcher.InvokeRequired ? dispatcher.Invoke(() => feedback.Begin(name)) : feedback.Begin(name); }
+        try { return dispatcher.InvokeRequired ? (long)dispatcher.Invoke(() => feedback.Begin(name)) : feedback.Begin(name); }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { return 0; }
     }
 

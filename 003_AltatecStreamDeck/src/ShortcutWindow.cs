@@ -71,7 +71,7 @@ internal sealed class ShortcutWindow(Action<string> execute) : NativeWindow, IDi
 
     internal void Initialize()
     {
-        CreateHandle(new CreateParams { Caption = "altatec.stream.deck shortcuts", Parent = new(-3) });
+        CreateHandle(new CreateParams { Caption = "altatec.stream.deck shortcuts", Parent = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? new(-3) : IntPtr.Zero });
     }
 
     internal void Complete(string id, Response response)
