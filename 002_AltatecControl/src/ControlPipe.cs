@@ -14,8 +14,10 @@ namespace Altatec.Control;
 
 public sealed class ControlServer(Func<Request, CancellationToken, Task<Response>> handler)
 {
+    /// <summary>Per user, session and data folder, so each profile reaches its own control centre.</summary>
     internal static string PipeName =>
-        "altatec.stream.deck.v1." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(MenuProtocol.UserIdentity + ":" + Process.GetCurrentProcess().SessionId)))[..24];
+        "altatec.stream.deck.v1." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
+            MenuProtocol.UserIdentity + ":" + Process.GetCurrentProcess().SessionId + ":" + ControlPaths.DirectoryPath.ToUpperInvariant())))[..24];
 
     public async Task RunAsync(CancellationToken token)
     {
@@ -23,8 +25,9 @@ public sealed class ControlServer(Func<Request, CancellationToken, Task<Response
         {
             var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-            try { await pipe.WaitForConnectionAsync(token); }
-            catch { pipe.Dispose(); throw; }
+            // Mono's wait ignores the token, so cancelling also closes the waiting pipe.
+            try { using (token.Register(pipe.Dispose)) await pipe.WaitForConnectionAsync(token); }
+            catch { pipe.Dispose(); token.ThrowIfCancellationRequested(); throw; }
             _ = ServeAsync(pipe, token);
         }
     }

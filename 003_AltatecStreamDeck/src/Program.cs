@@ -10,8 +10,12 @@ static class Program {
     [STAThread]
     static void Main(string[] args) {
         bool show = !args.Contains("--background");
-        using var single = new Mutex(true, "altatec.stream.deck." + Environment.UserName, out bool first);
-        if (!first) {
+        // A lock on a file in the data folder marks the running instance; unlike a named mutex it
+        // also holds across processes under Mono.
+        Directory.CreateDirectory(ControlPaths.DirectoryPath);
+        using var instance = new FileStream(Path.Combine(ControlPaths.DirectoryPath, "instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try { instance.Lock(0, 1); }
+        catch (IOException) {
             if (show) new ControlClient(Application.ExecutablePath).SendAsync(new Request("configure"), CancellationToken.None).GetAwaiter().GetResult();
             return;
         }

@@ -241,7 +241,7 @@ internal sealed class PluginConnection : IDisposable
             // Settings are written back only when something changed, compared against a fresh
             // parse of the original.
             if (!JsonNode.DeepEquals(settings, JsonNode.Parse(titleSettingsElement.GetRawText())))
-                await SendAsync(new { @event = "setSettings", context, settings });
+                await SendAsync(new { @event = "setSettings", context, payload = settings });
             return;
         }
         // Both events clear pending presses and live registration and raise the revision, so a
