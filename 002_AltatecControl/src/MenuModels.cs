@@ -49,7 +49,7 @@ public sealed class MenuClient
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint id);
     [DllImport("user32.dll")] private static extern bool AllowSetForegroundWindow(uint id);
 
-    public async Task<MenuReply> SendAsync(string executable, string command, string id, CancellationToken token)
+    public async Task<MenuReply> SendAsync(string executable, string command, string? id, CancellationToken token)
     {
         using var pipe = new NamedPipeClientStream(".", MenuProtocol.PipeName(executable), PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
         try
