@@ -54,6 +54,14 @@ public sealed class ClassicLogin : IDisposable
         foreach (var name in new[] { "ALTATEC", "ALTATEC_", "altatecAuswahlmenue", "Terminplaner.net" })
             foreach (var process in Started(name, since))
                 using (process) { process.Kill(); process.WaitForExit(5000); }
+        // Also ends what was started with this data folder, such as a control centre or a plug-in.
+        foreach (var folder in Directory.GetDirectories("/proc"))
+            try
+            {
+                if (File.ReadAllText(folder + "/environ").Contains("ALTATEC_STREAM_DECK_HOME=" + Home + "\0"))
+                    using (var process = Process.GetProcessById(int.Parse(Path.GetFileName(folder)))) if (!process.HasExited) process.Kill();
+            }
+            catch (Exception) { }
         Directory.Delete(Home, true);
     }
 }
