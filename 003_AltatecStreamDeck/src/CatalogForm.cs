@@ -384,7 +384,7 @@ internal sealed class CatalogForm : Form
     {
         // Exception types outside the filter are not caught here.
         try { action(); }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or System.Text.Json.JsonException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or System.Text.Json.JsonException or UnauthorizedAccessException or ArgumentException or System.ComponentModel.Win32Exception)
         {
             ShowError(ex);
         }
