@@ -58,7 +58,7 @@ public sealed class ClassicLogin : IDisposable
         foreach (var folder in Directory.GetDirectories("/proc"))
             try
             {
-                if (File.ReadAllText(folder + "/environ").Contains("ALTATEC_STREAM_DECK_HOME=" + Home + "\0"))
+                if (File.ReadAllText(folder + "/cmdline").Contains("altatec") && File.ReadAllText(folder + "/environ").Contains("ALTATEC_STREAM_DECK_HOME=" + Home + "\0"))
                     using (var process = Process.GetProcessById(int.Parse(Path.GetFileName(folder)))) if (!process.HasExited) process.Kill();
             }
             catch (Exception) { }
