@@ -22,7 +22,7 @@ public static class ControlPaths
 
     /// <summary>The selection menu in that folder, or null.</summary>
     public static string? FindAltatecExecutable(string? directory) =>
-        directory is not null && File.Exists(Path.Combine(directory, "altatecAuswahlmenue.exe")) ? Path.Combine(directory, "altatecAuswahlmenue.exe") : null;
+        directory is not null && Path.Combine(directory, "altatecAuswahlmenue.exe") is var menu && File.Exists(menu) ? menu : null;
 
     /// <summary>The default menu path, whether or not it exists.</summary>
     public static string FindClassicAltatecExecutable() =>
