@@ -17,7 +17,8 @@ static class Program {
         try { instance.Lock(0, 1); }
         catch (IOException) {
             if (show) new ControlClient(Application.ExecutablePath).SendAsync(new Request("configure"), CancellationToken.None).GetAwaiter().GetResult();
-            return;
+            // Ends at once: Mono's normal exit can wait forever for the pool threads that served the pipe.
+            Environment.Exit(0);
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);

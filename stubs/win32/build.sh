@@ -3,4 +3,5 @@
 set -e
 cd "$(dirname "$0")"
 mkdir -p build
-gcc -O2 -Wall -shared -fPIC -o build/libwin32stub.so win32.c -lX11 -lXtst -lXRes -lpthread
+# nodelete: Mono unloads P/Invoke libraries at exit while the hotkey thread may still run in this one.
+gcc -O2 -Wall -shared -fPIC -Wl,-z,nodelete -o build/libwin32stub.so win32.c -lX11 -lXtst -lXRes -lpthread
