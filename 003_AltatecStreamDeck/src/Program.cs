@@ -17,11 +17,12 @@ static class Program {
         try { instance.Lock(0, 1); }
         catch (IOException) {
             if (show) new ControlClient(Application.ExecutablePath).SendAsync(new Request("configure"), CancellationToken.None).GetAwaiter().GetResult();
-            // Ends at once: Mono's normal exit can wait forever for the pool threads that served the pipe.
+            // Ends at once, as after Run below: Mono's normal exit can wait forever for the pool threads that served the pipes.
             Environment.Exit(0);
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new ControlContext(show));
+        Environment.Exit(0);
     }
 }
