@@ -133,8 +133,16 @@ internal sealed class MainWindow : Form
         return new(true, "started", (title ?? tile.Name) + " wird geöffnet.");
     }
 
-    /// <summary>A 144-pixel PNG: the tile's colour with its letter.</summary>
+    private static readonly object Drawing = new();
+
+    /// <summary>A 144-pixel PNG: the tile's colour with its letter. Drawn one at a time: libgdiplus under Mono
+    /// crashes when text is drawn on several threads at once.</summary>
     private static string DrawIcon(Tile tile)
+    {
+        lock (Drawing) return DrawIconAlone(tile);
+    }
+
+    private static string DrawIconAlone(Tile tile)
     {
         using var bitmap = new Bitmap(144, 144);
         using (var graphics = Graphics.FromImage(bitmap))
