@@ -81,12 +81,13 @@ public sealed class WindowsPrograms : IProgramPlatform
     }
 
     /// <summary>
-    /// A process whose state can't be read counts as exited.
+    /// A process that is gone counts as exited; one that denies reading its state counts as running.
     /// </summary>
     private static bool HasExited(Process process)
     {
         try { return process.HasExited; }
         catch (InvalidOperationException) { return true; }
+        catch (Win32Exception) { return false; }
     }
 
     /// <summary>
@@ -203,7 +204,11 @@ public sealed class WindowsPrograms : IProgramPlatform
                 if (search.Matches.Count == 1)
                 {
                     var instance = search.Matches[0];
-                    using var process = Process.GetProcessById(instance.Id);
+                    Process process;
+                    // The windowless starter ends once the login appears, so the wait goes on.
+                    try { process = Process.GetProcessById(instance.Id); }
+                    catch (ArgumentException) { continue; }
+                    using var processIdentity = process;
                     process.Refresh();
                     if (process.MainWindowHandle != IntPtr.Zero) return await ActivateWindowAsync(instance, token);
                 }
@@ -235,8 +240,10 @@ public sealed class WindowsPrograms : IProgramPlatform
         try { process = Process.GetProcessById(instance.Id); }
         catch (ArgumentException) { return new(false, "exited", "Das Programm wurde bereits wieder beendet."); }
         using var processIdentity = process;
-        // Ties the Process object to this process before its start time is compared.
-        _ = process.Handle;
+        // Ties the Process object to this process before its start time is compared; a process with
+        // higher rights than the caller refuses this handle.
+        try { _ = process.Handle; }
+        catch (Win32Exception) { return new(false, "unverifiable", "Das laufende Programm kann nicht geprüft werden. Es wird keine zweite Instanz gestartet. Bitte die Berechtigungen prüfen."); }
         // StartedAt 0 skips the check; a different start time means the id now names another
         // process.
         if (instance.StartedAt != 0 && process.StartTime.ToUniversalTime().Ticks != instance.StartedAt)
