@@ -13,17 +13,17 @@ public sealed record ShortcutDefinition(int Slot, uint Modifiers, uint VirtualKe
     public static ShortcutDefinition ForSlot(int slot)
     {
         if (slot is < 1 or > 24) throw new ArgumentOutOfRangeException(nameof(slot));
-        var phase = slot - 1;
+        var index = slot - 1;
         // Slots 1 to 12 use Ctrl+Shift and slots 13 to 24 use Ctrl alone, both over F13 to F24.
         // Slot 1 gives F13 with modifiers 6 and virtual key 124, slot 13 gives Ctrl + F13, and
         // slot 24 gives Ctrl + F24 with key 135.
-        var function = 13 + phase % 12;
-        var control = slot <= 12;
+        var function = 13 + index % 12;
+        var shift = slot <= 12;
         return new ShortcutDefinition(
             slot,
-            control ? 2u | 4u : 2u,
+            shift ? 2u | 4u : 2u,
             112u + (uint)function - 1,
-            control ? $"Strg + Umschalt + F{function}" : $"Strg + F{function}");
+            shift ? $"Strg + Umschalt + F{function}" : $"Strg + F{function}");
     }
 }
 

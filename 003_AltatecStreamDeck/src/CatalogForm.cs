@@ -420,8 +420,8 @@ internal sealed class CatalogForm : Form
         using var dialog = new ActionDialog(action);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var fresh = store.Load();
-        var actions = fresh.Actions.Where(a => a.Id != dialog.Result!.Id).ToList();
-        actions.Add(dialog.Result!);
+        var actions = fresh.Actions.Where(a => a.Id != dialog.Result.Id).ToList();
+        actions.Add(dialog.Result);
         // The `with` copy keeps all other catalog properties unchanged.
         Save(fresh with { Actions = actions.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList() });
     }
@@ -449,8 +449,8 @@ internal sealed class CatalogForm : Form
             Filter = "Windowsprogramme (*.exe)|*.exe",
             Multiselect = true,
         };
-        string starter = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "altatec");
-        if (Directory.Exists(starter)) dialog.InitialDirectory = starter;
+        string altatecFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "altatec");
+        if (Directory.Exists(altatecFolder)) dialog.InitialDirectory = altatecFolder;
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         // The display name is the file name without its extension, so `C:\x\Tool.exe` becomes
         // "Tool".

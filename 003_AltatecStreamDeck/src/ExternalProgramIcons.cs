@@ -174,9 +174,9 @@ internal static class ExternalProgramIcons
         // Fits a 92-pixel square keeping aspect ratio, enlarging small icons too, centred
         // horizontally and within y 12 to 104; e.g. 64 by 32 scales by 1.4375 to 92 by 46 at (26,
         // 35).
-        var maximum = Math.Min(92F / original.Width, 92F / original.Height);
-        var width = original.Width * maximum;
-        var height = original.Height * maximum;
+        var scale = Math.Min(92F / original.Width, 92F / original.Height);
+        var width = original.Width * scale;
+        var height = original.Height * scale;
         graphics.DrawImage(original, (144 - width) / 2, 12 + (92 - height) / 2, width, height);
         using var output = new System.IO.MemoryStream();
         bitmap.Save(output, System.Drawing.Imaging.ImageFormat.Png);

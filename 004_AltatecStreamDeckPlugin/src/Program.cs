@@ -68,7 +68,7 @@ internal static class Program
             if (args[i].StartsWith('-')) options[args[i].TrimStart('-')] = args[i + 1];
         // The port must parse and lie in 1–65535, a registerEvent value must be present though it
         // is not used further, and the plug-in UUID must not be blank.
-        if (!options.TryGetValue("port", out var p) || !int.TryParse(p, out var port)
+        if (!options.TryGetValue("port", out var portText) || !int.TryParse(portText, out var port)
             || port is < 1 or > 65535 || !options.TryGetValue("registerEvent", out var _)
             || !options.TryGetValue("pluginUUID", out var uuid) || string.IsNullOrWhiteSpace(uuid))
         {
@@ -197,9 +197,9 @@ internal sealed class PluginConnection : IDisposable
 
     private async Task HandleAsync(JsonElement message)
     {
-        if (!message.TryGetProperty("event", out var ev) || !message.TryGetProperty("context", out var ctxEl)) return;
-        var name = ev.GetString(); var context = ctxEl.GetString()!;
-        var action = message.TryGetProperty("action", out var actionEl) ? actionEl.GetString() : "";
+        if (!message.TryGetProperty("event", out var eventElement) || !message.TryGetProperty("context", out var contextElement)) return;
+        var name = eventElement.GetString(); var context = contextElement.GetString()!;
+        var action = message.TryGetProperty("action", out var actionElement) ? actionElement.GetString() : "";
         // Raising the revision here makes any appearance or live refresh still in flight for this
         // context discard its result.
         if (name is "willDisappear")
@@ -252,8 +252,8 @@ internal sealed class PluginConnection : IDisposable
             liveActions.TryRemove(context, out _);
             var revision = appearances.AddOrUpdate(context, 1, (_, value) => value + 1);
             if (action is "de.altatec.streamdeck.open" or "de.altatec.streamdeck.configure"
-                && message.TryGetProperty("payload", out var p)
-                && p.TryGetProperty("settings", out var appearanceSettings))
+                && message.TryGetProperty("payload", out var appearancePayload)
+                && appearancePayload.TryGetProperty("settings", out var appearanceSettings))
             {
                 captionSettings[context] = appearanceSettings.Clone();
                 if (action == "de.altatec.streamdeck.configure")

@@ -16,12 +16,12 @@ internal static class SelectionIcon
     {
         get
         {
-            using var researchStream = typeof(SelectionIcon).Assembly.GetManifestResourceStream("altatec.stream.deck.selection")
+            using var resource = typeof(SelectionIcon).Assembly.GetManifestResourceStream("altatec.stream.deck.selection")
                 ?? throw new InvalidDataException("Das Auswahl-Symbol fehlt im Programmpaket.");
             using var memory = new MemoryStream();
             // Copying into a MemoryStream yields the whole byte array that Convert.ToBase64String
             // needs.
-            researchStream.CopyTo(memory);
+            resource.CopyTo(memory);
             return "data:image/png;base64," + Convert.ToBase64String(memory.ToArray());
         }
     }
