@@ -1,5 +1,5 @@
 /*
- * The control centre's requests: answers the plug-in's requests and the shortcut window's
+ * The control centre's request handling: answers the plug-in's requests and the shortcut window's
  * presses. Key images are the action's icon run through CounterBadge with the menu's counter, the
  * running dot and, when asked, the caption drawn into the bottom band. Menu tiles are run by the
  * open menu; a closed menu is opened through the launcher and the regular login.

@@ -122,7 +122,7 @@ internal static class ProgramRunning
     /// </summary>
     internal static ProgramTarget? Target(ProgramAction action) =>
         action.MenuId.Length == 0 ? new(action.Executable) :
-        action.MenuId is "tile_Totalcmd" or "tile_HeidiSQL" ?
+        ExternalMenuPrograms.IsStaticMenu(action.MenuId) ?
         ExternalProgramIcons.FindExecutable(action.MenuId) is { } executable ? new(executable) : null :
         Targets.TryGetValue(action.MenuId, out var target) ? target with { File = Path.Combine(Path.GetDirectoryName(action.Executable)!, target.File) } : null;
 
