@@ -21,13 +21,18 @@ public sealed class ControlServer(Func<Request, CancellationToken, Task<Response
 
     public async Task RunAsync(CancellationToken token)
     {
+        NamedPipeServerStream Listen() => new(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        // Mono closes a pipe name's socket with its last instance and resets the clients queued there,
+        // so the next instance is waiting before a connected one is served.
+        var next = Listen();
         while (true)
         {
-            var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+            var pipe = next;
             // Mono's wait ignores the token, so cancelling also closes the waiting pipe.
             try { using (token.Register(pipe.Dispose)) await pipe.WaitForConnectionAsync(token); }
             catch { pipe.Dispose(); token.ThrowIfCancellationRequested(); throw; }
+            next = Listen();
             _ = ServeAsync(pipe, token);
         }
     }

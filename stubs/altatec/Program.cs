@@ -83,11 +83,15 @@ internal sealed class MainWindow : Form
     private async Task ServeAsync()
     {
         var name = MenuProtocol.PipeName(Program.Self);
+        NamedPipeServerStream Listen() => new(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous | (PipeOptions)0x20000000);
+        // Mono resets the clients queued on a pipe name when its last instance closes, so the next one waits first.
+        var next = Listen();
         while (true)
         {
-            var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous | (PipeOptions)0x20000000);
+            var pipe = next;
             await pipe.WaitForConnectionAsync();
+            next = Listen();
             _ = Task.Run(async () =>
             {
                 using (pipe)

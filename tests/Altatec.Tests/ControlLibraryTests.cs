@@ -182,6 +182,10 @@ public sealed class ControlLibraryTests : IDisposable
         var server = new ControlServer((request, _) => Task.FromResult(new Response(true, "ok", request.Command + ":" + request.ActionId, Actions: [new("a", "A", "Neu")]))).RunAsync(stop.Token);
         var response = await new ControlClient(Path.Combine(folder, "missing.exe")).SendAsync(new Request("assign", "a1"), CancellationToken.None);
         Assert.Equal(("assign:a1", "Neu"), (response.Message, response.Actions![0].LongAction));
+        // Requests that queue while another is answered are answered too, not reset.
+        for (var round = 0; round < 200; round++)
+            Assert.All(await Task.WhenAll(Enumerable.Range(0, 32).Select(_ => new ControlClient(Path.Combine(folder, "missing.exe")).SendAsync(new Request("list"), CancellationToken.None))),
+                queued => Assert.True(queued.Success, queued.Message));
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => server);
         Environment.SetEnvironmentVariable("ALTATEC_STREAM_DECK_HOME", Path.Combine(folder, "other"));
